@@ -148,7 +148,7 @@ public partial class LoginWindow : Window
         // заблокировать саму учётку.
         if (!_codeStage && Services.LoginGuard.Blocked)
         {
-            Services.StatsService.Step("login_fail", outcome: "paused");
+            Services.StatsService.Step("login_fail", err: "paused");
             Fail(Services.Loc.T("Вход не удался уже 3 раза. Чтобы Apple не приняла это за взлом и не заблокировала учётку, вход на время закрыт. Проверьте пароль (латиницей) и попробуйте через 3–4 часа."));
             return;
         }
@@ -301,7 +301,7 @@ public partial class LoginWindow : Window
             // The code stage takes priority over the preparation wait; any other close is recorded
             // as a cancel.
             var outcome = _codeStage ? "code_abandon" : _waitingPrep ? "prep_wait" : "cancel";
-            Services.StatsService.Step("login_fail", outcome: outcome);
+            Services.StatsService.Step("login_fail", err: outcome);
         }
         base.OnClosed(e);
     }

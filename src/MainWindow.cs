@@ -56,6 +56,7 @@ public partial class MainWindow
         CountRemoved.Text = _apps.Any(a => a.InStore != null)
             ? _apps.Count(a => a.InStore == false).ToString() : "…";
         StatCanRestore.Text = restorable.ToString();
+        StatDownloaded.Text = _apps.Count(a => a.AppId > 0).ToString();
         ShowLicenseRow();
         HighlightTab();
 
@@ -651,7 +652,7 @@ public partial class MainWindow
         Say(Loc.F("{0}: сохраняю копию с серверов Apple…", app.Name));
         var progress = new Progress<string>(text => Say(app.Name + ": " + text));
         var (ok, error, path) = await StoreService.DownloadAsync(app.AppId, app.Name, progress,
-            savingCopy: StoreService.CopyPath(app.Name, app.BundleId));
+            targetPath: StoreService.CopyPath(app.Name, app.BundleId));
         if (button != null) { button.Content = Loc.T("Сохранить копию"); button.IsEnabled = true; }
         Say(ok ? Loc.F("{0}: копия сохранена — {1}", app.Name, path) : Loc.F("{0}: копия не сохранилась — {1}", app.Name, error));
         return ok;
@@ -759,7 +760,7 @@ public partial class MainWindow
         {
             if (button != null) { button.Content = verb; button.IsEnabled = true; }
             Say(Loc.F("{0}: не скачалось — {1}", app.Name, error));
-            StatsService.Step("fail", why: StatsService.ErrorKind(error));
+            StatsService.Step("fail", err: StatsService.ErrorKind(error));
             // Matches StoreService's expired-login text exactly. Only that error signs the user
             // out and opens the login window.
             if (error == Loc.T("Вход устарел — войдите в Apple ID заново"))
@@ -786,7 +787,7 @@ public partial class MainWindow
         Say(installed
             ? Loc.F("✅ {0} восстановлено — откройте его на айфоне", app.Name)
             : Loc.F("{0}: установка не удалась — {1}", app.Name, installError));
-        StatsService.Step(installed ? "restored" : "fail", why: installed ? null : "install");
+        StatsService.Step(installed ? "restored" : "fail", err: installed ? null : "install");
 
         if (installed)
         {

@@ -115,6 +115,11 @@ public partial class MainWindow : Window
         Say(local != null
             ? Loc.F("Сеть: выхожу в интернет через {0} (в обход телефона)", local)
             : Loc.T("Сеть: обычная, как выбрала система"));
+        _phoneAdapter = AppleSupport.PhoneInternetAdapter();
+        if (_phoneAdapter != null)
+            Notice(Loc.T("Айфон раздаёт интернет по кабелю"),
+                Loc.T("Windows может пустить интернет компьютера через айфон — тогда скачивание идёт медленно и тратит его трафик. Нажмите «Исправить», чтобы компьютер выходил в интернет через своё подключение."),
+                warning: true, action: Loc.T("Исправить"));
         // These start without await and run alongside the rest of startup. Their results arrive
         // later through the status line and the screen.
         RestoreLicenseAsync();
@@ -129,7 +134,7 @@ public partial class MainWindow : Window
         if (Environment.OSVersion.Version.Major < 10)
         {
             // до ноября 2026 вход в Apple ID ещё работает; потом — нет
-            StatsService.Step("prep_fail", why: "os");
+            StatsService.Step("prep_fail", err: "os");
             Notice(Loc.T("Нужна Windows 10 или 11"),
                 Loc.T("С ноября 2026 года вход в Apple ID в iВерни работает только на Windows 10 и 11. На этом компьютере можно поставить сохранённые файлы .ipa, а вернуть программы — прямо с айфона на apps-back.example/online или на другом компьютере."),
                 warning: true);
@@ -403,7 +408,7 @@ public partial class MainWindow : Window
         SuggestOwnedAsync();
 
         var placeholders = _apps.Where(a => a.IsPlaceholder).ToList();
-        StatsService.Step("phone", n: placeholders.Count);
+        StatsService.Step("phone", placeholders: placeholders.Count);
         // счётчик бесплатных восстановлений сверяем для этого айфона
         LicenseService.SyncFreeAsync(LicenseService.PhoneId(udid));
 
@@ -435,7 +440,7 @@ public partial class MainWindow : Window
         // An already stored license is not checked again with the server.
         if (LicenseService.Licensed) return;
         var result = await LicenseService.ActivateAsync();
-        if (result.Result != LicenseService.ActivateResult.Ok) return;
+        if (result.Result != LicenseService.Result.Ok) return;
         LicenseService.Stored = result.License;
         Say(Loc.F("Расширенная версия восстановлена до {0}", result.License!.Expires));
     }

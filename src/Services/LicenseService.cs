@@ -219,7 +219,7 @@ public static class LicenseService
     /// <summary>
     /// manual=true — только по кнопке «Активировать».
     /// </summary>
-    public static async Task<Activation> ActivateAsync(string key, bool manual = false)
+    public static async Task<Activation> ActivateAsync(string? key = null, bool manual = false)
     {
         var body = new Dictionary<string, object?>
         {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Claunia.PropertyList;
