@@ -35,6 +35,7 @@ internal static class Setup
                       {"id": 500002, "bundleId": "com.example.paid", "name": "Paid", "version": "1.0", "minOs": "12.0", "free": false}]}
             """);
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = new CultureInfo("en-US");
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
     }
 
     /// <summary>A stand-in phone, alone on the cable.</summary>
