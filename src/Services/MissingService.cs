@@ -31,8 +31,11 @@ public static class MissingService
         {
             var records = Read();
             var old = records.FirstOrDefault(r => r.BundleId == bundleId);
+            var changed = change(old);
+            // Each scan remembers every App Store app again: an unchanged record is not rewritten.
+            if (changed == old) return;
             records.Remove(old!);
-            records.Add(change(old));
+            records.Add(changed);
             try { File.WriteAllText(FilePath, JsonSerializer.Serialize(records)); }
             catch { }
         }
