@@ -109,7 +109,7 @@ public partial class AboutWindow : Window
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
     {
         UpdateStatus.Text = Loc.T("Смотрю на сайте…");
-        var release = await UpdateService.CheckAsync();
+        var release = await UpdateService.CheckAsync(manual: true);
         if (release == null)
         {
             UpdateStatus.Text = Loc.T("У вас последняя версия");

@@ -447,7 +447,7 @@ public partial class MainWindow : Window
 
     private async Task CheckUpdateAsync()
     {
-        var release = await UpdateService.CheckAsync();
+        var release = await UpdateService.CheckAsync(manual: App.UpdateNow);
         if (release == null) return;
         Say(Loc.F("Есть новая версия {0}", release.Version));
         if (App.UpdateNow)

@@ -45,10 +45,11 @@ public static class UpdateService
         set => Settings.SetBool("autoUpdate", value);
     }
 
-    /// <summary>Спрашивает описание обновления; возвращает версию, если есть новее.</summary>
-    public static async Task<Release?> CheckAsync()
+    /// <summary>Спрашивает описание обновления; возвращает версию, если есть новее.
+    /// manual=true — по кнопке или --update-now, без оглядки на AutoCheck.</summary>
+    public static async Task<Release?> CheckAsync(bool manual = false)
     {
-        if (!AutoCheck) return null;
+        if (!manual && !AutoCheck) return null;
 
         try
         {
