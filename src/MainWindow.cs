@@ -484,7 +484,7 @@ public partial class MainWindow
         var actionable = app.IsPlaceholder && app.CanRestore || app.IsMissing && app.AppId > 0 ||
                          app is { IsFile: true, Installed: false };
         var saved = app.CanSaveCopy && File.Exists(StoreService.CopyPath(app.Name, app.BundleId));
-        var saveOnly = app.CanSaveCopy && !saved;
+        var saveOnly = app.CanSaveCopy && !saved && !app.IsMissing;
         var stateText = app.IsFile
             ? (app.Installed ? Loc.T("Установлено из файла") : "")
             : app.IsPlaceholder || app.IsMissing ? ""
