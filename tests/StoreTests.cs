@@ -84,6 +84,21 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task ToolPastItsTimeoutIsStopped()
+    {
+        // Apple's side is a pipe that nobody writes to, so the stand-in waits on it for ever.
+        var apple = Environment.GetEnvironmentVariable("GALLAVAN_STUB_APPLE");
+        var pipe = Path.Combine(Setup.Root, "apple.pipe");
+        System.Diagnostics.Process.Start("mkfifo", pipe).WaitForExit();
+        Environment.SetEnvironmentVariable("GALLAVAN_STUB_APPLE", pipe);
+        try { await Assert.ThrowsAsync<TimeoutException>(() => StoreService.RunToolAsync("auth info", 1, null)); }
+        finally { Environment.SetEnvironmentVariable("GALLAVAN_STUB_APPLE", apple); }
+
+        for (var i = 0; i < 50 && System.Diagnostics.Process.GetProcessesByName("ipatool.exe").Length > 0; i++) await Task.Delay(100);
+        Assert.Empty(System.Diagnostics.Process.GetProcessesByName("ipatool.exe"));
+    }
+
+    [Fact]
     public async Task RestoreBringsAnOffloadedAppBack()
     {
         Setup.Phone("A1");

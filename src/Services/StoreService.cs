@@ -147,10 +147,11 @@ public static class StoreService
         // stderr pipe buffer fills. Stderr and stdout lines are interleaved in the collected text
         // in arrival order.
         var reading = Task.WhenAll(read(process.StandardOutput), read(process.StandardError));
-        // The wait is capped at timeoutSeconds; past that WaitAsync throws TimeoutException out of
-        // this method and the child process is not killed here. Readers are awaited only after
-        // exit so no output written before exit is lost.
-        await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(timeoutSeconds));
+        // The wait is capped at timeoutSeconds; past that the child process and its children are
+        // killed and WaitAsync's TimeoutException leaves this method. Readers are awaited only
+        // after exit so no output written before exit is lost.
+        try { await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(timeoutSeconds)); }
+        catch (TimeoutException) { process.Kill(entireProcessTree: true); throw; }
         await reading;
 
         return (process.ExitCode, collected.ToString());
