@@ -136,7 +136,7 @@ public static class StoreService
             {
                 var line = await reader.ReadLineAsync();
                 if (line == null) break;
-                collected.AppendLine(line);
+                lock (collected) collected.AppendLine(line);
                 // A throwing progress callback must not stop the loop, or the pipe would stop
                 // draining.
                 try { onLine?.Invoke(line); } catch { /* сбой подписчика прогресса не валит поток чтения */ }
