@@ -309,6 +309,8 @@ public partial class MainWindow : Window
     // ---------- поиск ----------
 
     private bool _scanning;
+    // Set when another phone is picked: a scan that is running then goes round once more.
+    private bool _scanAgain;
 
     private async Task ScanAsync()
     {
@@ -316,7 +318,7 @@ public partial class MainWindow : Window
         // finally always releases the flag.
         if (_scanning) return;
         _scanning = true;
-        try { await ScanInnerAsync(); }
+        try { do { _scanAgain = false; await ScanInnerAsync(); } while (_scanAgain); }
         finally { _scanning = false; }
     }
 
@@ -608,6 +610,7 @@ public partial class MainWindow : Window
         if (device == null || !device.Connected || device.Udid == _device?.Udid) return;
         _device = device;
         ShowDevices();
+        _scanAgain = true;
         await ScanAsync();
     }
 
