@@ -361,10 +361,10 @@ public partial class MainWindow
             var progress = new Progress<string>(t => Say($"№ {id}: {t}"));
             var (ok, error, path) = await StoreService.DownloadAsync(id, $"id{id}", progress, null);
             var read = ok ? MissingService.ReadIpa(path) : null;
+            button.Content = Loc.T("Добавить");
+            button.IsEnabled = true;
             if (read == null)
             {
-                button.Content = Loc.T("Добавить");
-                button.IsEnabled = true;
                 ShowAddMessage(ok ? Loc.T("Файл скачался, но не читается") : error);
                 Say(Loc.F("Программа № {0}: не скачалось — {1}", id, error));
                 return;
