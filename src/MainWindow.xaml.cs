@@ -32,6 +32,7 @@ public partial class MainWindow : Window
     /// keeps that from starting a second loop.
     /// </summary>
     private Task? _watch;
+    private bool _prepWatched;
     /// <summary>
     /// Owned-app discovery sends no store query before this moment. It starts 65 s after the window
     /// is created, and every successful login moves it to 65 s after that login.
@@ -126,8 +127,11 @@ public partial class MainWindow : Window
         StatsService.Step("start");
         LicenseService.SyncFreeAsync();
         CheckUpdateAsync();
-        PrepService.Changed += () =>
-            Dispatcher.BeginInvoke(new Action(ShowPrep));
+        // The setup card's buttons start this again; the handler is added on the first start only.
+        if (!_prepWatched)
+            PrepService.Changed += () =>
+                Dispatcher.BeginInvoke(new Action(ShowPrep));
+        _prepWatched = true;
 
         // Below Windows 10, component preparation is skipped entirely. Installing saved .ipa files
         // still works without it.
