@@ -40,8 +40,12 @@ public static class Settings
 
     public static void SetString(string name, string? value)
     {
-        // Write failures are ignored, so a setting may silently not persist.
-        try { using var key = Registry.CurrentUser.CreateSubKey(Path); key?.SetValue(name, value!); }
+        // Write failures are ignored, so a setting may silently not persist. Null clears it.
+        try
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(Path);
+            if (value is null) key?.DeleteValue(name, false); else key?.SetValue(name, value);
+        }
         catch { }
     }
 }
