@@ -103,7 +103,9 @@ public static class PrepService
             if (resource is null) return;
             Directory.CreateDirectory(dir);
             using var file = File.Create(dll);
-            resource.CopyTo(file);
+            // A half-written file would pass the size check above, so it goes.
+            try { resource.CopyTo(file); }
+            catch { file.Dispose(); File.Delete(dll); }
         }
         catch { }
     }
