@@ -53,10 +53,10 @@ public static class AppleSupport
     public static async Task<bool> LowerPhoneAdapterAsync(string adapter)
     {
         // Single quotes are doubled so the alias stays one PowerShell literal. The IPv6 step
-        // ignores errors, so only the IPv4 step decides the exit code.
+        // ignores errors and goes first, so only the IPv4 step, the last, decides the exit code.
         var script = "Set-NetIPInterface -InterfaceAlias '" + adapter.Replace("'", "''")
-            + "' -AddressFamily IPv4 -InterfaceMetric 9000; Set-NetIPInterface -InterfaceAlias '"
-            + adapter.Replace("'", "''") + "' -AddressFamily IPv6 -InterfaceMetric 9000 -ErrorAction SilentlyContinue";
+            + "' -AddressFamily IPv6 -InterfaceMetric 9000 -ErrorAction SilentlyContinue; Set-NetIPInterface -InterfaceAlias '"
+            + adapter.Replace("'", "''") + "' -AddressFamily IPv4 -InterfaceMetric 9000";
         try
         {
             // ShellExecute with "runas" is needed to show the elevation prompt, which also means
